@@ -4,6 +4,19 @@ using UnityEngine;
 
 namespace GrappleHook
 {
+    /// <summary>What a shot is aimed at; it travels as one byte.</summary>
+    internal enum HookKind : byte { Miss, Surface, Item, Body }
+
+    /// <summary>An aim, as the shooter saw it. Fields, so Net reads straight into them.</summary>
+    internal struct Aim
+    {
+        public HookKind Kind;
+        public Vector3 Point;
+        public Vector3 Normal;
+        public ulong TargetId;
+        public int Part;
+    }
+
     /// <summary>Works out what the grapple is aimed at: a wall, a body, or an item lying around.</summary>
     internal static class Aiming
     {

@@ -148,7 +148,7 @@ internal static class Net
             Plugin.Log.LogInfo("Grapple: shot refused (sender isn't holding it).");
             return;
         }
-        if (item.Phase != GrapplePhase.Idle)
+        if (item.Phase != GrappleItem.HookPhase.Idle)
         {
             Plugin.Log.LogInfo("Grapple: shot refused (the hook is still out).");
             return;

@@ -4,7 +4,7 @@ using System.Text;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace TraversalShared
+namespace GrappleHook.TraversalShared
 {
     /// <summary>
     /// A sagging tube mesh drawn between two points. It is rebuilt only when
