@@ -36,9 +36,9 @@ new Thread(() =>
 var clock = Stopwatch.StartNew();
 while (true)
 {
-    if (frames >= waitUntil && input.TryTake(out var line) && !Run(line)) break;
     Engine.Frame(1f / 60f);
     frames++;
+    if (frames >= waitUntil && input.TryTake(out var line) && !Run(line)) break;
     int ahead = (int)(frames * 1000 / 60 - clock.ElapsedMilliseconds);
     if (ahead > 0) Thread.Sleep(ahead);
 }
