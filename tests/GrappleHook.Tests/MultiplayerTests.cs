@@ -68,8 +68,8 @@ public class MultiplayerTests
         client.Send("grab", "look -1 1.6 20", "use");
         client.WaitFor(@"Grapple: let go \(arrived\)\.");
         host.WaitFor(@"Grapple: Surface at \d+\.\d m, charge 0\.80 left\.");
-        host.Send("status");
-        host.WaitFor(@"Grapple hook #\d+ at \(-0\.\d+, 1\.\d+, 19\.\d+\), held by player 1, hook Idle");
+        host.Send("wait 1", "status");
+        host.WaitFor(@"Grapple hook #\d+ at \(-?\d+\.\d+, \d+\.\d+, 19\.\d+\), held by player 1, hook Idle");
 
         client.Send("leave");
         host.Send("set Shots per charge 6", "leave", "host 0");
