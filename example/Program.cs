@@ -42,7 +42,7 @@ while (true)
     int ahead = (int)(frames * 1000 / 60 - clock.ElapsedMilliseconds);
     if (ahead > 0) Thread.Sleep(ahead);
 }
-UnityEngine.Object.FindObjectOfType<Unity.Netcode.NetworkManager>()?.Shutdown();
+Unity.Netcode.NetworkManager.Singleton.Shutdown();
 
 bool Run(string line)
 {
@@ -56,9 +56,22 @@ bool Run(string line)
         Console.WriteLine("Not in a lobby: host or join first.");
         return true;
     }
+    try
+    {
+        Do(w, line, rest, me);
+    }
+    catch (Exception e) when (e is FormatException or IndexOutOfRangeException or ArgumentOutOfRangeException)
+    {
+        Console.WriteLine($"Could not read \"{line.Trim()}\": {e.Message}");
+    }
+    return w[0] != "quit";
+}
+
+void Do(string[] w, string line, string rest, GameNetcodeStuff.PlayerControllerB me)
+{
     switch (w[0])
     {
-        case "quit": return false;
+        case "quit": break;
         case "look": me.LookAt(Point(w)); break;
         case "use": me.Use(); break;
         case "jump": me.Jump(); break;
@@ -77,12 +90,11 @@ bool Run(string line)
         case "set": Console.WriteLine(MenuApi.Set(rest[..rest.LastIndexOf(' ')].Trim(), w[^1])); break;
         case "save": Console.WriteLine(Game.Save()); break;
         case "leave": Game.Leave(); break;
-        case "host": Game.Host(PortIn(w)); break;
+        case "host": if (!Game.Host(PortIn(w))) Console.WriteLine("Could not host."); break;
         case "join": Console.WriteLine(Game.Join(PortIn(w)) ? "Joined." : "Could not join."); break;
         case "status": Status(); break;
         default: Console.WriteLine($"Unknown command \"{w[0]}\"."); break;
     }
-    return true;
 }
 
 void Status()

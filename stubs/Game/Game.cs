@@ -90,22 +90,15 @@ public static class Game
 
     // ---- lobbies ----
 
-    public static bool Host(int port)
-    {
-        Net.Shutdown();
-        Engine.LeaveScene();
-        Net.Port = port;
-        Net.StartHost();
-        BuildLevel(NetworkManager.ServerClientId);
-        return true;
-    }
+    public static bool Host(int port) => Open(port, () => Net.StartHost());
+    public static bool Join(int port) => Open(port, () => Net.StartClient());
 
-    public static bool Join(int port)
+    private static bool Open(int port, Func<bool> start)
     {
         Net.Shutdown();
         Engine.LeaveScene();
         Net.Port = port;
-        if (!Net.StartClient())
+        if (!start())
         {
             new GameObject("MenuManager").AddComponent<MenuManager>();
             return false;

@@ -88,9 +88,15 @@ namespace Unity.Netcode
         public bool StartHost()
         {
             _listener = new TcpListener(IPAddress.Parse(Address), Port);
-            _listener.Start();
+            try { _listener.Start(); }
+            catch (SocketException e)
+            {
+                Console.WriteLine($"Netcode: could not host on {Address}:{Port}: {e.Message}");
+                return false;
+            }
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
             Begin(server: true, id: ServerClientId);
+            _nextClient = 1;
             Console.WriteLine($"Netcode: hosting on {Address}:{Port}");
             var listener = _listener;
             var inbox = _inbox;

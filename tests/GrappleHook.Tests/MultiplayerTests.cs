@@ -24,6 +24,8 @@ public class MultiplayerTests
             _process.BeginOutputReadLine();
         }
 
+        public string Output { get { lock (_output) return _output.ToString(); } }
+
         public void Send(params string[] lines)
         {
             foreach (var line in lines) _process.StandardInput.WriteLine(line);
@@ -76,5 +78,6 @@ public class MultiplayerTests
         string second = host.WaitFor(@"(?s)leave.*hosting on 127\.0\.0\.1:(\d+)").Groups[1].Value;
         client.Send($"join {second}");
         client.WaitFor(@"Grapple: host settings: price 120, 6 shots a tank, range 40 m\.");
+        Assert.DoesNotContain("Exception", host.Output + client.Output);
     }
 }
