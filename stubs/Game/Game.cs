@@ -137,7 +137,7 @@ public static class Game
 
         round.allPlayerScripts = Enumerable.Range(0, Slots).Select(i => Player((ulong)i, local)).ToArray();
         var me = round.allPlayerScripts.FirstOrDefault(p => p.actualClientId == local);
-        round.localPlayerController = GameNetworkManager.Instance.localPlayerController = me;
+        GameNetworkManager.Instance.localPlayerController = me;
         round.activeCamera = me?.gameplayCamera;
         round.allPlayerScripts[0].isPlayerControlled = true;
         if (me != null) me.isPlayerControlled = true;
@@ -197,7 +197,7 @@ public static class Game
         var go = new GameObject($"Player{slot}") { layer = LayerMask.NameToLayer("Player") };
         go.transform.position = new Vector3(-3f + 2f * slot, 0f, -6f);
         var player = go.AddComponent<PlayerControllerB>();
-        player.actualClientId = player.playerClientId = slot;
+        player.actualClientId = slot;
         player.thisController = go.AddComponent<CharacterController>();
         var eye = new GameObject("Camera") { tag = slot == local ? "MainCamera" : "Untagged" };
         eye.transform.SetParent(go.transform, false);

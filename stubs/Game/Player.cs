@@ -18,7 +18,7 @@ public class IngamePlayerSettings : MonoBehaviour
     {
         Instance = this;
         playerInput = gameObject.AddComponent<PlayerInput>();
-        playerInput.actions = new InputActionAsset("Jump", "ActivateItem");
+        playerInput.actions = new InputActionAsset("Jump");
     }
 }
 
@@ -28,7 +28,7 @@ namespace GameNetcodeStuff
     {
         public const float Gravity = 20f, JumpSpeed = 7f, FallDamageSpeed = 14f, DeadlyFallSpeed = 26f, Reach = 4f;
 
-        public ulong actualClientId, playerClientId;
+        public ulong actualClientId;
         public int health = 100;
         public bool isPlayerDead, isPlayerControlled, isInHangarShipRoom, isClimbingLadder, inSpecialInteractAnimation;
         public bool takingFallDamage;

@@ -11,7 +11,6 @@ public class StartOfRound : MonoBehaviour
     public static int FloorMask => LayerMask.GetMask("Default", "Room", "Colliders");
 
     public PlayerControllerB[] allPlayerScripts;
-    public PlayerControllerB localPlayerController;
     public Camera activeCamera;
     public int collidersAndRoomMaskAndDefault = FloorMask;
     /// <summary>The ship's room: items in it are saved and are not loose (stand-in only).</summary>
@@ -44,7 +43,7 @@ public class RoundManager : MonoBehaviour
     private void Awake() => Instance = this;
 
     public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f,
-        int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0) =>
+        int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false) =>
         Noises.Add($"noise at {noisePosition}, range {noiseRange:0.#} m{(noiseIsInsideClosedShip ? ", in the ship" : "")}");
 }
 
@@ -59,7 +58,7 @@ public class HUDManager : MonoBehaviour
     public void ChangeControlTipMultiple(string[] allLines, bool holdingItem = false, Item itemProperties = null) => controlTips = allLines;
     public void ClearControlTips() => controlTips = new string[0];
 
-    public void DisplayTip(string headerText, string bodyText, bool isWarning = false)
+    public void DisplayTip(string headerText, string bodyText)
     {
         lastTip = $"{headerText}: {bodyText}";
         Debug.Log($"Tip: {lastTip}");

@@ -50,7 +50,6 @@ namespace Unity.Netcode
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
         public virtual void OnDestroy() { }
     }
 }

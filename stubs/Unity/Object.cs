@@ -151,7 +151,6 @@ namespace UnityEngine
         /// <summary>Every error logged, oldest first (stand-in only).</summary>
         public static readonly List<string> Errors = new();
         public static void Log(object m) => Console.WriteLine(m);
-        public static void LogWarning(object m) => Console.WriteLine(m);
         public static void LogError(object m)
         {
             Errors.Add(m?.ToString());
