@@ -56,7 +56,7 @@ public static class Game
         Object.DontDestroyOnLoad(game);
         game.AddComponent<GameNetworkManager>();
         game.AddComponent<IngamePlayerSettings>();
-        new GameObject("MenuManager").AddComponent<MenuManager>();
+        MainMenu();
         Engine.Frame();
     }
 
@@ -100,7 +100,7 @@ public static class Game
         Net.Port = port;
         if (!start())
         {
-            new GameObject("MenuManager").AddComponent<MenuManager>();
+            MainMenu();
             return false;
         }
         BuildLevel(Net.LocalClientId);
@@ -112,8 +112,10 @@ public static class Game
     {
         Net.Shutdown();
         Engine.LeaveScene();
-        new GameObject("MenuManager").AddComponent<MenuManager>();
+        MainMenu();
     }
+
+    private static void MainMenu() => new GameObject("MenuManager").AddComponent<MenuManager>();
 
     /// <summary>The same level on every peer: floor, a wall and a ceiling to hook, a loose item, a dead
     /// crewmate, the ship with its terminal and charger, and the player slots.</summary>

@@ -39,8 +39,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent = null) where T : Object
         {
-            T copy = Clone(original, parent, t => t.SetPositionAndRotation(position, rotation));
-            return copy;
+            return Clone(original, parent, t => t.SetPositionAndRotation(position, rotation));
         }
 
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace = false) where T : Object
