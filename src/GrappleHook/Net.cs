@@ -169,7 +169,7 @@ internal static class Net
         if (Vector3.Distance(eye, server) > 3f) eye = server; // client moved since; trust the host
         // A zero-length direction falls back to where the holder faces.
         dir = dir.sqrMagnitude > 1e-6f ? dir.normalized : holder.transform.forward;
-        var range = Plugin.Range.Value;
+        var range = Range;
 
         var shot = new Shot
         {
