@@ -1,4 +1,3 @@
-using System;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;

@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
-using BepInEx;
 using GameNetcodeStuff;
-using HarmonyLib;
-using LethalLib.Modules;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

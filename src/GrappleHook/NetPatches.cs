@@ -1,9 +1,4 @@
-using System.Linq;
-using BepInEx;
 using HarmonyLib;
-using LethalLib.Modules;
-using Unity.Netcode;
-using UnityEngine;
 
 namespace GrappleHook;
 

@@ -1,13 +1,6 @@
 using GameNetcodeStuff;
 using HarmonyLib;
-using System;
-using BepInEx;
-using BepInEx.Configuration;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Audio;
-using UnityEngine.InputSystem;
-using Random = UnityEngine.Random;
 
 namespace GrappleHook
 {

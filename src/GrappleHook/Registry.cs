@@ -8,8 +8,6 @@ using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Audio;
-using Random = UnityEngine.Random;
-using Thread = System.Threading.Thread;
 
 namespace GrappleHook
 {

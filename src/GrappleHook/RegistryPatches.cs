@@ -1,12 +1,5 @@
 using System;
-using System.Linq;
-using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
-using UnityEngine;
-using UnityEngine.Audio;
-using Random = UnityEngine.Random;
-using Thread = System.Threading.Thread;
 
 namespace GrappleHook
 {
