@@ -63,10 +63,10 @@ namespace GrappleHook
                 if (h.collider == null || h.distance >= bestDist || h.distance < 0.05f) continue;
                 if (h.collider.transform.IsChildOf(me.transform)) continue;                  // yourself
                 if (self != null && h.collider.transform.IsChildOf(self.transform)) continue; // the grapple itself
-                var hg = h.collider.GetComponentInParent<GrabbableObject>();
+                var hitItem = h.collider.GetComponentInParent<GrabbableObject>();
                 // Held or pocketed items are seen through, but ragdoll bodies stay hookable even
                 // when carried.
-                if (hg != null && (hg.isHeld || hg.isHeldByEnemy || hg.isPocketed) && !(hg is RagdollGrabbableObject)) continue;
+                if (hitItem != null && (hitItem.isHeld || hitItem.isHeldByEnemy || hitItem.isPocketed) && !(hitItem is RagdollGrabbableObject)) continue;
                 best = h; bestDist = h.distance;
             }
             // A miss still reports a point at full range, with the normal facing back at the eye.
@@ -74,37 +74,37 @@ namespace GrappleHook
                 return new Aim { Kind = HookKind.Miss, Point = eye + dir * range, Normal = -dir };
 
             // What you aimed at, most specific first.
-            var g = new Aim { Kind = HookKind.Surface, Point = best.point, Normal = best.normal };
+            var aim = new Aim { Kind = HookKind.Surface, Point = best.point, Normal = best.normal };
 
             // ── a body ────────────────────────────────────────────────────
-            var dbi = best.collider.GetComponentInParent<DeadBodyInfo>();
+            var bodyInfo = best.collider.GetComponentInParent<DeadBodyInfo>();
             // Bodies are checked before items, since a ragdoll is also a GrabbableObject.
-            if (dbi != null && dbi.grabBodyObject != null && dbi.grabBodyObject.NetworkObject != null && dbi.bodyParts != null)
+            if (bodyInfo != null && bodyInfo.grabBodyObject != null && bodyInfo.grabBodyObject.NetworkObject != null && bodyInfo.bodyParts != null)
             {
-                g.Kind = HookKind.Body;
-                g.TargetId = dbi.grabBodyObject.NetworkObjectId;
+                aim.Kind = HookKind.Body;
+                aim.TargetId = bodyInfo.grabBodyObject.NetworkObjectId;
                 // Part 0 unless the hit rigidbody matches one of the body parts.
-                g.Part = 0;
+                aim.Part = 0;
                 var rb = best.collider.attachedRigidbody;
-                for (int i = 0; i < dbi.bodyParts.Length; i++)
-                    if (dbi.bodyParts[i] != null && dbi.bodyParts[i] == rb) { g.Part = i; break; }
-                return g;
+                for (int i = 0; i < bodyInfo.bodyParts.Length; i++)
+                    if (bodyInfo.bodyParts[i] != null && bodyInfo.bodyParts[i] == rb) { aim.Part = i; break; }
+                return aim;
             }
-            var rg = best.collider.GetComponentInParent<GrabbableObject>();
-            if (rg is RagdollGrabbableObject rag && rag.ragdoll != null && rag.NetworkObject != null)
+            var grabbable = best.collider.GetComponentInParent<GrabbableObject>();
+            if (grabbable is RagdollGrabbableObject rag && rag.ragdoll != null && rag.NetworkObject != null)
             {
-                g.Kind = HookKind.Body;
-                g.TargetId = rag.NetworkObjectId;
-                return g;
+                aim.Kind = HookKind.Body;
+                aim.TargetId = rag.NetworkObjectId;
+                return aim;
             }
 
             // ── a thing lying around ──────────────────────────────────────
-            if (rg != null && rg.NetworkObject != null && rg.NetworkObject.IsSpawned && Yankable(rg))
+            if (grabbable != null && grabbable.NetworkObject != null && grabbable.NetworkObject.IsSpawned && Yankable(grabbable))
             {
-                g.Kind = HookKind.Item;
-                g.TargetId = rg.NetworkObjectId;
+                aim.Kind = HookKind.Item;
+                aim.TargetId = grabbable.NetworkObjectId;
             }
-            return g;
+            return aim;
         }
 
         internal static bool Yankable(GrabbableObject g)

@@ -159,11 +159,11 @@ internal static class Net
             return;
         }
 
-        var server = holder.gameplayCamera != null
+        var hostEye = holder.gameplayCamera != null
             ? holder.gameplayCamera.transform.position
             : holder.transform.position + Vector3.up * 1.6f;
         // An eye more than 3 m from where the host sees it is replaced with the host's.
-        if (Vector3.Distance(eye, server) > 3f) eye = server; // client moved since; trust the host
+        if (Vector3.Distance(eye, hostEye) > 3f) eye = hostEye; // client moved since; trust the host
         // A zero-length direction falls back to where the holder faces.
         dir = dir.sqrMagnitude > 1e-6f ? dir.normalized : holder.transform.forward;
         var range = Range;
@@ -394,8 +394,8 @@ internal static class Net
     {
         var manager = NetworkManager.Singleton;
         if (manager != null && manager.SpawnManager != null &&
-            manager.SpawnManager.SpawnedObjects.TryGetValue(id, out var no) && no != null)
-            return no.GetComponentInChildren<GrabbableObject>();
+            manager.SpawnManager.SpawnedObjects.TryGetValue(id, out var networkObject) && networkObject != null)
+            return networkObject.GetComponentInChildren<GrabbableObject>();
         return null;
     }
 

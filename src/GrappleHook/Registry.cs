@@ -154,31 +154,31 @@ namespace GrappleHook
             root.layer = template.gameObject.layer;
             root.tag = template.gameObject.tag;
 
-            NetworkObject net2 = root.AddComponent<NetworkObject>();
+            NetworkObject networkObject = root.AddComponent<NetworkObject>();
             // Netcode matches prefabs between peers by this hash. Deriving it from a fixed string
             // gives the same id on every client. The field is set through reflection.
             AccessTools.Field(typeof(NetworkObject), "GlobalObjectIdHash")
-                       .SetValue(net2, StableHash("modmaker.lethalcompany.grapplehook.GrappleHookGun"));
+                       .SetValue(networkObject, StableHash("modmaker.lethalcompany.grapplehook.GrappleHookGun"));
 
             // The gun's own audio source, set up like the template's so it is heard the same way.
-            AudioSource motor = template.GetComponent<AudioSource>();
+            AudioSource templateAudio = template.GetComponent<AudioSource>();
             AudioSource au = root.AddComponent<AudioSource>();
             au.playOnAwake = false;
-            if (motor != null)
+            if (templateAudio != null)
             {
-                Mixer = motor.outputAudioMixerGroup;
-                au.outputAudioMixerGroup = motor.outputAudioMixerGroup;
-                au.spatialBlend = motor.spatialBlend;              // 3D, so another player hears where it is
-                au.rolloffMode = motor.rolloffMode;
-                au.minDistance = motor.minDistance;
+                Mixer = templateAudio.outputAudioMixerGroup;
+                au.outputAudioMixerGroup = templateAudio.outputAudioMixerGroup;
+                au.spatialBlend = templateAudio.spatialBlend;              // 3D, so another player hears where it is
+                au.rolloffMode = templateAudio.rolloffMode;
+                au.minDistance = templateAudio.minDistance;
                 // The range is at least 30, even if the template's sound carries less far.
-                au.maxDistance = Mathf.Max(motor.maxDistance, 30f);
-                au.dopplerLevel = motor.dopplerLevel;
-                au.volume = motor.volume;
+                au.maxDistance = Mathf.Max(templateAudio.maxDistance, 30f);
+                au.dopplerLevel = templateAudio.dopplerLevel;
+                au.volume = templateAudio.volume;
                 // A custom rolloff curve is copied across so the sound falls off the same way.
-                if (motor.rolloffMode == AudioRolloffMode.Custom)
+                if (templateAudio.rolloffMode == AudioRolloffMode.Custom)
                 {
-                    au.SetCustomCurve(AudioSourceCurveType.CustomRolloff, motor.GetCustomCurve(AudioSourceCurveType.CustomRolloff));
+                    au.SetCustomCurve(AudioSourceCurveType.CustomRolloff, templateAudio.GetCustomCurve(AudioSourceCurveType.CustomRolloff));
                 }
             }
 
@@ -207,13 +207,13 @@ namespace GrappleHook
             {
                 // This is a copy of the template's scan node, so its setup is kept and only the
                 // texts and value change.
-                ScanNodeProperties mn = UnityEngine.Object.Instantiate(node.gameObject, root.transform, false)
+                ScanNodeProperties scanNode = UnityEngine.Object.Instantiate(node.gameObject, root.transform, false)
                                                           .GetComponent<ScanNodeProperties>();
-                mn.transform.localPosition = box.center;
-                mn.headerText = "Grapple hook";
-                mn.subText = "Air-powered. Hook it and hold on.";
-                mn.scrapValue = 0;
-                mn.nodeType = 0;
+                scanNode.transform.localPosition = box.center;
+                scanNode.headerText = "Grapple hook";
+                scanNode.subText = "Air-powered. Hook it and hold on.";
+                scanNode.scrapValue = 0;
+                scanNode.nodeType = 0;
             }
 
             // The item data: a copy of the template's, then adjusted.
