@@ -443,7 +443,7 @@ namespace GrappleHook
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void Register()
         {
-            ModMenu.MenuApi.Button(Tab, "Spawn grapple hook", () => { return Registry.Spawn(Player()); },
+            ModMenu.MenuApi.Button(Tab, "Spawn grapple hook", () => Registry.Spawn(Player()),
                 requiresHost: true, requiresInGame: true, unavailable: NotInGame);
             ModMenu.MenuApi.Button(Tab, "Refill held tank", RefillHeld, requiresHost: true, requiresInGame: true, unavailable: NoGunHeld);
             // Settings go in a separate method inside a try. If anything there can't be resolved,

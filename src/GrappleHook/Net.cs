@@ -72,8 +72,8 @@ internal static class Net
             custom.RegisterNamedMessageHandler(MsgRelease, OnRelease);
             custom.RegisterNamedMessageHandler(MsgConfig, OnConfig);
             // The request goes out after the MsgConfig handler is in place, so the reply has
-            // somewhere to land. Client id 0 is the server.
-            Send(MsgConfigRequest, 0, null);
+            // somewhere to land.
+            Send(MsgConfigRequest, NetworkManager.ServerClientId, null);
         }
         _registered = true;
     }
@@ -98,16 +98,15 @@ internal static class Net
     {
         if (IsHost)
         {
-            // The host's own client id is 0, so the holder check in HostFire accepts the host's
-            // player.
-            HostFire(item.NetworkObjectId, eye, dir, aim, sender: 0);
+            // The host's own client id is the server's, so the holder check in HostFire accepts the
+            // host's player.
+            HostFire(item.NetworkObjectId, eye, dir, aim, sender: NetworkManager.ServerClientId);
             return;
         }
         // The field order here must match the reads in OnFireRequest.
-        Send(MsgFireRequest, 0, w =>
+        Send(MsgFireRequest, NetworkManager.ServerClientId, w =>
         {
-            var id = item.NetworkObjectId;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(item.NetworkObjectId);
             w.WriteValueSafe(eye);
             w.WriteValueSafe(dir);
             w.WriteValueSafe((byte)aim.Kind);
@@ -316,11 +315,7 @@ internal static class Net
             HostRelease(item.NetworkObjectId);
             return;
         }
-        Send(MsgReleaseRequest, 0, w =>
-        {
-            var id = item.NetworkObjectId;
-            w.WriteValueSafe(id);
-        });
+        Send(MsgReleaseRequest, NetworkManager.ServerClientId, w => w.WriteValueSafe(item.NetworkObjectId));
     }
 
     private static void OnReleaseRequest(ulong sender, FastBufferReader r)
