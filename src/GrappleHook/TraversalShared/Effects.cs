@@ -150,7 +150,7 @@ namespace GrappleHook.TraversalShared
     /// </summary>
     internal class Fx : MonoBehaviour
     {
-        private class P
+        private class Particle
         {
             public Transform T;
             public MeshRenderer R;
@@ -161,8 +161,8 @@ namespace GrappleHook.TraversalShared
             public float Spin;
         }
 
-        private static readonly List<P> Live = new List<P>();
-        private static readonly Stack<P> Pool = new Stack<P>();
+        private static readonly List<Particle> Live = new List<Particle>();
+        private static readonly Stack<Particle> Pool = new Stack<Particle>();
         private static Fx _inst;
         private static Material _puff, _spark;
         private static Mesh _quad;
@@ -231,7 +231,7 @@ namespace GrappleHook.TraversalShared
             }
         }
 
-        private static P Take(bool spark)
+        private static Particle Take(bool spark)
         {
             if (_inst == null || Live.Count >= MaxLive) return null;
             var q = Pool.Count > 0 ? Pool.Pop() : null;
@@ -244,7 +244,7 @@ namespace GrappleHook.TraversalShared
                 var mr = go.AddComponent<MeshRenderer>();
                 mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 mr.receiveShadows = false;
-                q = new P { T = go.transform, R = mr };
+                q = new Particle { T = go.transform, R = mr };
             }
             // The pool is shared by both kinds, so the material is set on every reuse.
             q.R.sharedMaterial = spark ? _spark : _puff;
@@ -265,9 +265,8 @@ namespace GrappleHook.TraversalShared
             {
                 var q = Live[i];
                 q.Age += dt;
-                bool camGone = cam == null;
                 // With no camera nothing can be faced, so every particle is retired.
-                if (q.T == null || q.Age >= q.Life || camGone)
+                if (q.T == null || q.Age >= q.Life || cam == null)
                 {
                     if (q.T != null) q.T.gameObject.SetActive(false);
                     Live.RemoveAt(i);
